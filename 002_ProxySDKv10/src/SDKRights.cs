@@ -5,7 +5,6 @@ namespace ProxySDKv10
 	/// <summary>
 	/// Bitmask enumeration for the available gateway rights.
 	/// </summary>
-	[TypeIdentifier("F6323011-2910-11E2-A0AC-005056C00008", "ProxySDKv10.GatewayRights")]
 	public enum GatewayRights
 	{
 		/// <summary>
@@ -101,7 +100,6 @@ namespace ProxySDKv10
 	/// <summary>
 	/// Bitmask enumeration for the available group rights.
 	/// </summary>
-	[TypeIdentifier("F6323011-2910-11E2-A0AC-005056C00008", "ProxySDKv10.GroupRights")]
 	public enum GroupRights
 	{
 		/// <summary>
@@ -135,7 +133,6 @@ namespace ProxySDKv10
 	/// <summary>
 	/// Bitmask enumeration for the available rights to a host object.
 	/// </summary>
-	[TypeIdentifier("F6323011-2910-11E2-A0AC-005056C00008", "ProxySDKv10.HostRights")]
 	public enum HostRights
 	{
 		/// <summary>
@@ -260,7 +257,6 @@ namespace ProxySDKv10
 	/// <summary>
 	/// Bitmask enumeration for the available operation rights.
 	/// </summary>
-	[TypeIdentifier("F6323011-2910-11E2-A0AC-005056C00008", "ProxySDKv10.OperationRights")]
 	public enum OperationRights
 	{
 		/// <summary>
@@ -298,7 +294,6 @@ namespace ProxySDKv10
 	/// <summary>
 	/// Bitmask enumeration for the available session rights.
 	/// </summary>
-	[TypeIdentifier("F6323011-2910-11E2-A0AC-005056C00008", "ProxySDKv10.SessionRights")]
 	public enum SessionRights
 	{
 		/// <summary>
@@ -327,7 +322,6 @@ namespace ProxySDKv10
 	/// <summary>
 	/// Bitmask enumeration for the available settings rights.
 	/// </summary>
-	[TypeIdentifier("F6323011-2910-11E2-A0AC-005056C00008", "ProxySDKv10.SettingsRights")]
 	public enum SettingsRights
 	{
 		/// <summary>
