@@ -171,12 +171,14 @@ namespace Microsoft.Web.Administration
         internal readonly ServerManager Manager;
         private readonly XElement Element;
         private readonly string itemName;
+        private readonly string keyName;
 
-        internal ConfigurationElementCollectionBase(ServerManager Manager, XElement Element, string ItemName)
+        internal ConfigurationElementCollectionBase(ServerManager Manager, XElement Element, string ItemName, string KeyName)
         {
             this.Manager = Manager;
             this.Element = Element;
             itemName = ItemName;
+            keyName = KeyName;
         }
 
         protected abstract T CreateItem(XElement ItemElement);
@@ -212,18 +214,21 @@ namespace Microsoft.Web.Administration
         }
 
         /// <summary>
-        /// The item whose attribute has that value, or null when there is none.
+        /// The item whose key (its name or path) has that value, or null when there is none.
         /// </summary>
-        protected T Find(string AttributeName, string Value)
+        public T this[string Key]
         {
-            foreach (var item in Element.Elements(itemName))
+            get
             {
-                if ((string)item.Attribute(AttributeName) == Value)
+                foreach (var item in Element.Elements(itemName))
                 {
-                    return CreateItem(item);
+                    if ((string)item.Attribute(keyName) == Key)
+                    {
+                        return CreateItem(item);
+                    }
                 }
+                return null;
             }
-            return null;
         }
 
         protected T AddItem()
@@ -248,13 +253,8 @@ namespace Microsoft.Web.Administration
         : ConfigurationElementCollectionBase<Site>
     {
         internal SiteCollection(ServerManager Manager, XElement Element)
-            : base(Manager, Element, "site")
+            : base(Manager, Element, "site", "name")
         {
-        }
-
-        public Site this[string Name]
-        {
-            get { return Find("name", Name); }
         }
 
         protected override Site CreateItem(XElement ItemElement)
@@ -263,8 +263,35 @@ namespace Microsoft.Web.Administration
         }
     }
 
-    public class Site
+    /// <summary>
+    /// A site or pool: Start and Stop take effect at once. One with no recorded state is Started.
+    /// </summary>
+    public class StartableElement
         : ConfigurationElement
+    {
+        internal StartableElement(ServerManager Manager, XElement Element)
+            : base(Manager, Element)
+        {
+        }
+
+        public ObjectState State
+        {
+            get { return Get<ObjectState>("state", ObjectState.Started); }
+        }
+
+        public void Start()
+        {
+            Manager.RecordState(Element, ObjectState.Started);
+        }
+
+        public void Stop()
+        {
+            Manager.RecordState(Element, ObjectState.Stopped);
+        }
+    }
+
+    public class Site
+        : StartableElement
     {
         internal Site(ServerManager Manager, XElement Element)
             : base(Manager, Element)
@@ -291,28 +318,13 @@ namespace Microsoft.Web.Administration
         {
             get { return new ApplicationCollection(Manager, Element); }
         }
-
-        public ObjectState State
-        {
-            get { return Get<ObjectState>("state", ObjectState.Started); }
-        }
-
-        public void Start()
-        {
-            Manager.RecordState(Element, ObjectState.Started);
-        }
-
-        public void Stop()
-        {
-            Manager.RecordState(Element, ObjectState.Stopped);
-        }
     }
 
     public class BindingCollection
         : ConfigurationElementCollectionBase<Binding>
     {
         internal BindingCollection(ServerManager Manager, XElement Element)
-            : base(Manager, Element, "binding")
+            : base(Manager, Element, "binding", "bindingInformation")
         {
         }
 
@@ -405,13 +417,8 @@ namespace Microsoft.Web.Administration
         : ConfigurationElementCollectionBase<Application>
     {
         internal ApplicationCollection(ServerManager Manager, XElement Element)
-            : base(Manager, Element, "application")
+            : base(Manager, Element, "application", "path")
         {
-        }
-
-        public Application this[string Path]
-        {
-            get { return Find("path", Path); }
         }
 
         protected override Application CreateItem(XElement ItemElement)
@@ -449,13 +456,8 @@ namespace Microsoft.Web.Administration
         : ConfigurationElementCollectionBase<VirtualDirectory>
     {
         internal VirtualDirectoryCollection(ServerManager Manager, XElement Element)
-            : base(Manager, Element, "virtualDirectory")
+            : base(Manager, Element, "virtualDirectory", "path")
         {
-        }
-
-        public VirtualDirectory this[string Path]
-        {
-            get { return Find("path", Path); }
         }
 
         protected override VirtualDirectory CreateItem(XElement ItemElement)
@@ -489,13 +491,8 @@ namespace Microsoft.Web.Administration
         : ConfigurationElementCollectionBase<ApplicationPool>
     {
         internal ApplicationPoolCollection(ServerManager Manager, XElement Element)
-            : base(Manager, Element, "add")
+            : base(Manager, Element, "add", "name")
         {
-        }
-
-        public ApplicationPool this[string Name]
-        {
-            get { return Find("name", Name); }
         }
 
         public ApplicationPool Add(string Name)
@@ -512,7 +509,7 @@ namespace Microsoft.Web.Administration
     }
 
     public class ApplicationPool
-        : ConfigurationElement
+        : StartableElement
     {
         internal ApplicationPool(ServerManager Manager, XElement Element)
             : base(Manager, Element)
@@ -563,21 +560,6 @@ namespace Microsoft.Web.Administration
         public ApplicationPoolRecycling Recycling
         {
             get { return new ApplicationPoolRecycling(Manager, ChildOf(Element, "recycling")); }
-        }
-
-        public ObjectState State
-        {
-            get { return Get<ObjectState>("state", ObjectState.Started); }
-        }
-
-        public void Start()
-        {
-            Manager.RecordState(Element, ObjectState.Started);
-        }
-
-        public void Stop()
-        {
-            Manager.RecordState(Element, ObjectState.Stopped);
         }
     }
 
