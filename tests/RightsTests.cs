@@ -9,7 +9,7 @@ namespace Tests
         public void BundlesHoldTheRightsTheirCommentsList()
         {
             var view = GatewayRights.gatewayConnect | GatewayRights.gatewayReadActiveClients | GatewayRights.gatewayReadActiveRecordings | GatewayRights.gatewayReadActiveMasters | GatewayRights.gatewayReadActiveHosts | GatewayRights.gatewayReadAuditLogs | GatewayRights.gatewayReadActiveConcurrentUsers;
-            Assert.Equal(view, GatewayRights.gatewayViewInformationGeneral);
+            Assert.Equal(GatewayRights.gatewayViewInformationGeneral, view);
             Assert.True(GatewayRights.gatewayModifyInformationGeneral.HasFlag(view));
             Assert.False(GatewayRights.gatewayAllRights.HasFlag(GatewayRights.gatewayCreateGroups));
             Assert.False(GatewayRights.gatewayAllRights.HasFlag(GatewayRights.v802_gatewayAllRights));
