@@ -236,6 +236,11 @@ namespace Tests
             Assert.Equal(1, iis.FindWebSiteIdWithVirtualDirectory("/docs"));
             Assert.Equal("Shop", name);
             Assert.Equal(new List<long> { 443 }, ports);
+
+            // The default site's path names the system drive through a variable, as IIS writes it.
+            Environment.SetEnvironmentVariable("SystemDrive", "C:");
+            iis.FindWebSiteWithPhysicalPath("C:\\inetpub\\wwwroot", out name, out ports);
+            Assert.Equal("Default Web Site", name);
         }
 
         [Fact]

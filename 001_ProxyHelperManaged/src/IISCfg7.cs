@@ -897,7 +897,7 @@ namespace ProxyHelperManaged
             {
                 // Both paths are made full and given a trailing backslash, and they are compared
                 // without regard to case. This way "C:\\web" and "c:\\WEB\\" count as the same
-                // path.
+                // path. Variables in the site's path, such as %SystemDrive%, are expanded first.
                 SearchPath = Path.GetFullPath(SearchPath);
                 EnsureEndingSlash(ref SearchPath);
                 
@@ -905,7 +905,7 @@ namespace ProxyHelperManaged
 
                 foreach (var site in Server.Sites)
                 {
-                    var sitePath = Path.GetFullPath(site.Applications["/"].VirtualDirectories["/"].PhysicalPath);
+                    var sitePath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(site.Applications["/"].VirtualDirectories["/"].PhysicalPath));
                     msi.Log("Comparing site {0} {1}", site.Name, sitePath);
                     EnsureEndingSlash(ref sitePath);
                     
@@ -985,7 +985,7 @@ namespace ProxyHelperManaged
             uint nameSize = 500;
             bool more = true;
             List<string> names = new List<string>();
-            // The buffer is allocated once and reused for every value name.
+            // The buffer is allocated once, reused for every value name and freed at the end.
             IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)nameSize);
             index = 0;
             while (more)
@@ -1006,6 +1006,7 @@ namespace ProxyHelperManaged
                 }
                 index++;
             }
+            Marshal.FreeHGlobal(buffer);
             return names;
         }
 
@@ -1058,10 +1059,11 @@ namespace ProxyHelperManaged
             try
             {
                 Server.CommitChanges();
-                // The ServerManager is dropped after every commit, successful or not, so the next
+                // The ServerManager is disposed after every commit, successful or not, so the next
                 // Server access reads fresh configuration. Any Site, Binding or ApplicationPool
                 // object fetched before a commit belongs to the discarded manager and must be
                 // looked up again through Server afterwards.
+                ((ServerManager)serverObj)?.Dispose();
                 serverObj = null;
             }
             catch (Exception e)
@@ -1074,8 +1076,9 @@ namespace ProxyHelperManaged
                 }
 
                 msi.Log("Server_CommitChanges_WithDiagnostics rethrowing exception to caller");
-                // The manager is dropped on failure too, so uncommitted edits are lost and the
+                // The manager is disposed on failure too, so uncommitted edits are lost and the
                 // caller starts from the stored configuration on its next access.
+                ((ServerManager)serverObj)?.Dispose();
                 serverObj = null;
                 throw;
             }

@@ -50,6 +50,7 @@ namespace Microsoft.Web.Administration
     }
 
     public class ServerManager
+        : IDisposable
     {
         private readonly string configPath;
         private readonly XDocument document;
@@ -70,6 +71,13 @@ namespace Microsoft.Web.Administration
         public void CommitChanges()
         {
             document.Save(configPath);
+        }
+
+        /// <summary>
+        /// The loaded copy is plain XML, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         public Configuration GetApplicationHostConfiguration()
