@@ -249,8 +249,7 @@ namespace ProxyHelperManaged
                 return;
             }
 
-            var appPoolExists = FindAppPoolId(CurrentAppPoolName);
-            if (!appPoolExists)
+            if (!AppPoolExists(CurrentAppPoolName))
             {
                 return;
             }
@@ -737,7 +736,7 @@ namespace ProxyHelperManaged
         /// Returns true if the pool exists. The name is read only so that a missing pool causes an
         /// exception.
         /// </summary>
-        private bool FindAppPoolId(string AppPoolName)
+        private bool AppPoolExists(string AppPoolName)
         {
             try
             {
@@ -1070,9 +1069,9 @@ namespace ProxyHelperManaged
             {
                 msi.Log("Server_CommitChanges_WithDiagnostics caught exception:");
                 msi.Log("Exception {0} message: {1}\\nCall stack:\\n{2}", e.GetType().FullName, e.Message, e.StackTrace);
-                for (Exception xx = e.InnerException; xx != null; xx = xx.InnerException)
+                for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
                 {
-                    msi.Log("InnerException {0} generated: {1}\\nCall stack:\\n{2}", xx.GetType().FullName, xx.Message, xx.StackTrace);
+                    msi.Log("InnerException {0} generated: {1}\\nCall stack:\\n{2}", inner.GetType().FullName, inner.Message, inner.StackTrace);
                 }
 
                 msi.Log("Server_CommitChanges_WithDiagnostics rethrowing exception to caller");
