@@ -79,7 +79,6 @@ namespace ProxyHelperManaged
                 var portsAdded = new Dictionary<long, bool>();
 
                 var site = Server.Sites[WebSiteName];
-                var certHash = SSLCertHash;
                 var certStore = SSLCertHash == null ? null : certUtil.FindCertificateStoreFromThumbprint(SSLCertHash);
                 msi.Log("Adding new bindings with cert={0} store={1}", certHashString,certStore);
                 foreach (var existingBinding in existingBindings)
@@ -97,7 +96,7 @@ namespace ProxyHelperManaged
                             // certificate applied.
                             if (existingparts.Length >= 2 && existingparts[1] == port.ToString() && !bindingAdded)
                             {
-                                var binding = site.Bindings.Add(existingBinding.BindingInformation, certHash, certStore, existingBinding.SslFlags);
+                                var binding = site.Bindings.Add(existingBinding.BindingInformation, SSLCertHash, certStore, existingBinding.SslFlags);
                                 // portsAdded records ports that already have a binding, so the
                                 // loop below will not add a second wildcard binding for them.
                                 if (!portsAdded.TryGetValue(port, out _))
@@ -124,7 +123,7 @@ namespace ProxyHelperManaged
                     if (!portsAdded.TryGetValue(port, out _))
                     {
                         var newBindingInfo = String.Format("*:{0}:", port);
-                        var binding = site.Bindings.Add(newBindingInfo, certHash, certStore, SslFlags.None);
+                        var binding = site.Bindings.Add(newBindingInfo, SSLCertHash, certStore, SslFlags.None);
                         msi.Log("Added (new port) binding: {0} via {1} with cert {2}/{3}", binding.BindingInformation, binding.Protocol, binding.CertificateStoreName, BitConverter.ToString(binding.CertificateHash).Replace("-", string.Empty));
                     }
                 }
@@ -133,7 +132,7 @@ namespace ProxyHelperManaged
                 {
                     Server_CommitChanges_WithDiagnostics();
                 }
-                catch (System.Runtime.InteropServices.COMException ex)
+                catch (COMException ex)
                 {
                     // An HRESULT of 0x80070520 from the first commit is ignored and the method
                     // carries on to set preloadEnabled. Every other COM error is rethrown to the
@@ -985,8 +984,7 @@ namespace ProxyHelperManaged
             bool more = true;
             List<string> names = new List<string>();
             // The buffer is allocated once, reused for every value name and freed at the end.
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)nameSize);
-            index = 0;
+            IntPtr buffer = Marshal.AllocHGlobal((int)nameSize);
             while (more)
             {
                 nameSize = 500;
