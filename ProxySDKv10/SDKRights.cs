@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace ProxySDKv10
 {
 	/// <summary>
